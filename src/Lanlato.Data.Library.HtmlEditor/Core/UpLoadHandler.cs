@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using System.IO;
 using System.Drawing;
 using Lanlato.Drawing;
-using Lanlato.IO.SharpZIP.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace Lanlato.Data.Library.HtmlEditor.Core
 {
