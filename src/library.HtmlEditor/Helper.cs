@@ -132,10 +132,10 @@ namespace Lanlato.Data.Library.HtmlEditor
 			apppath=apppath.StartsWith("/")?apppath.Substring(1):apppath;
 			string maprootpath=Context.Server.MapPath(Context.Request.ApplicationPath);
 			
-			if(maprootpath.LastIndexOf(@"\").Equals(maprootpath.Length-1))
+			if(maprootpath.LastIndexOf(Path.DirectorySeparatorChar).Equals(maprootpath.Length-1))
 				maprootpath=maprootpath.Substring(0,maprootpath.Length-1);
 
-			maprootpath=maprootpath.Substring(maprootpath.LastIndexOf(@"\")+1);
+			maprootpath=maprootpath.Substring(maprootpath.LastIndexOf(Path.DirectorySeparatorChar)+1);
 
 			string p=filepath.Substring(filepath.IndexOf(maprootpath));
 			if(!apppath.Trim().Equals(string.Empty))

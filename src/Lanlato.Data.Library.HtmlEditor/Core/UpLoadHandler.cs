@@ -190,7 +190,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 					myImageWaterMark.WaterMarkText		= sImageWaterMarkText.Trim();
 					myImageWaterMark.ToWaterMark();
 				}
-				if (!sImageWaterMarkText.Trim().Equals(string.Empty)) 
+				if (sWaterMarkImagePath != null && !sWaterMarkImagePath.Trim().Equals(string.Empty)) 
 				{
 					myImageWaterMark.SourceImagePath	= this.sUploadDir + Path + s_LocalFileName;
 					myImageWaterMark.WaterMarkImagePath	= this.sWaterMarkImagePath;
@@ -254,6 +254,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 					return false;
 				}
 				Path								= Helper.CreateDateTimeDirectory(nAutoDir);
+				Path								= (Path.Trim().Equals(String.Empty)) ? String.Empty : Path + "/";
 
 				if (!Directory.Exists(System.IO.Path.Combine(Helper.Context.Server.MapPath(sUploadDir),Path))) 
 				{
@@ -333,7 +334,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 						myImageWaterMark.WaterMarkText		= this.sImageWaterMarkText.Trim();
 						myImageWaterMark.ToWaterMark();
 					}
-					if (!sImageWaterMarkText.Trim().Equals(String.Empty)) 
+					if (sWaterMarkImagePath != null && !sWaterMarkImagePath.Trim().Equals(String.Empty)) 
 					{
 						myImageWaterMark.SourceImagePath	= sUploadDir + Path + sSaveFileName;
 						myImageWaterMark.WaterMarkImagePath	= this.sWaterMarkImagePath;
@@ -367,7 +368,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 					}
 				}
 				sContentPath				= (sContentPath.EndsWith("/")) ? sContentPath : sContentPath + "/";
-				sPathFileName				= sContentPath + Path + "/" + sSaveFileName;
+				sPathFileName				= sContentPath + Path + sSaveFileName;
 				return true;
 			}
 		}
