@@ -52,7 +52,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Tests
 		{
 			string upload = Path.Combine(site.Root, "upload");
 			int files = Directory.GetFiles(upload, "*", SearchOption.AllDirectories).Length;
-			Assert.Contains("支持的格式有（gif|jpg|jpeg|bmp|png）", Upload("type=image&" + Site.Query + "standard", "notes.txt", Encoding.ASCII.GetBytes("notes")));
+			Assert.Contains("\\n支持的格式有（gif|jpg|jpeg|bmp|png）", Upload("type=image&" + Site.Query + "standard", "notes.txt", Encoding.ASCII.GetBytes("notes")));
 			Assert.Contains("你上传的文件总大小超出了最大限制（100KB）", Upload("type=image&" + Site.Query + "test", "big.bmp", Site.Bmp(200, 200)));
 			Assert.Contains("请选择有效的上传文件！", Upload("type=image&" + Site.Query + "standard", "empty.bmp", new byte[0]));
 			Assert.Contains("无效的类型ID号", Upload(Site.Query + "standard", "red.bmp", Site.Bmp(60, 30)));

@@ -532,7 +532,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 
 			if (!myReturn) 
 			{
-				this.OutPutError("提示：\n\n请选择一个有效的文件，\n支持的格式有（" + this.sAllowExt + "）！", Helper.Context);
+				this.OutPutError("提示：\\n\\n请选择一个有效的文件，\\n支持的格式有（" + this.sAllowExt + "）！", Helper.Context);
 			}
 			return myReturn;
 		}
