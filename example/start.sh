@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds the library into the site's bin/ and serves the site on 127.0.0.1:PORT: nginx serves the
+# Builds the library into the site's bin/ and serves the site on port PORT: nginx serves the
 # files and passes *.aspx to fastcgi-mono-server4. Usage: bash example/start.sh [PORT] [SITE]
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
@@ -21,7 +21,7 @@ http {
 	fastcgi_temp_path $run;
 	client_max_body_size 20m;
 	server {
-		listen 127.0.0.1:$port;
+		listen $port;
 		root $site;
 		index Default.aspx;
 		location ~ \.aspx$ {

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -38,8 +39,17 @@ namespace Lanlato.Data.Library.HtmlEditor.Tests
 			Assert.DoesNotContain("Minimize()", page);
 			Assert.Contains("<div class=\"StateBar\">", page);
 			Assert.Contains("var sContentID = \"Editor\", sInitMode = \"EDIT\", sAutoRemote = \"1\";", page);
+			Assert.Contains("var sContentID = \"a\\\"b\",", site.Get(Site.Editor + "HtmlEditor.aspx?ID=a\"b&" + Site.Query + "standard"));
 			Assert.Contains("<script src=\"ScriptHandler.aspx?filename=editor.js&amp;configfile=/config/&amp;style=standard\">", page);
 			Assert.Matches("onclick=\"Minimize\\(\\)\">.*onclick=\"Maximize\\(\\)\">", site.Get(Site.Editor + "HtmlEditor.aspx?ID=Editor&fullscreen=1&" + Site.Query + "standard"));
+		}
+
+		[Fact]
+		public void ConcurrentEditorPagesEachShowTheirOwnId()
+		{
+			var pages = Enumerable.Range(0, 200).Select(i => site.Http.GetStringAsync(site.Url + Site.Editor + "HtmlEditor.aspx?ID=F" + i + "&" + Site.Query + "standard")).ToArray();
+			for (int i = 0; i < pages.Length; i++)
+				Assert.Contains("var sContentID = \"F" + i + "\",", pages[i].Result);
 		}
 
 		[Fact]

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -22,6 +23,9 @@ namespace Lanlato.Data.Library.HtmlEditor.Tests
 		public const string Query = "configfile=/config/&style=";
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "lanlato-" + Guid.NewGuid().ToString("N"));
 		public readonly string Url;
+		// this machine's own address on its network, which the remote image download does not refuse as internal
+		public static readonly string Host = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+			.SelectMany(n => n.GetIPProperties().UnicastAddresses).First(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Address.ToString();
 		public readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
 		readonly Process host;
 

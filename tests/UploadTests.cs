@@ -25,11 +25,13 @@ namespace Lanlato.Data.Library.HtmlEditor.Tests
 		public void UploadStoresTheImageAndAnswersItsUrl()
 		{
 			byte[] image = Site.Bmp(60, 30);
-			string answer = Upload("type=image&" + Site.Query + "standard", "red.bmp", image);
+			string answer = Upload("type=image&" + Site.Query + "standard", "it's.bmp", image);
 			string url = Regex.Match(answer, @"parent\.UploadSaved\('(/upload/-1/images/\d+\.bmp)'\)").Groups[1].Value;
 			Assert.NotEqual("", url);
 			Assert.Equal(image, File.ReadAllBytes(site.Root + url));
 			Assert.Equal(image, site.Http.GetByteArrayAsync(site.Url + url).Result);
+			Assert.Contains("obj.addUploadFile('it\\u0027s.bmp', ", answer);
+			Assert.Contains("action=save&amp;type=A&quot;B&amp;style=standard", site.Get(Site.Editor + "Upload.aspx?type=a\"b&" + Site.Query + "standard"));
 		}
 
 		[Fact]
@@ -61,16 +63,17 @@ namespace Lanlato.Data.Library.HtmlEditor.Tests
 		}
 
 		[Fact]
-		public void RemoteImagesAreDownloadedAndTheHtmlRewritten()
+		public void RemoteImagesAreDownloadedAndTheHtmlRewrittenButNotFromInternalAddressesOrWhenMissing()
 		{
 			byte[] image = Site.Bmp(60, 30);
-			File.WriteAllBytes(Path.Combine(site.Root, "remote.bmp"), image);
+			File.WriteAllBytes(Path.Combine(site.Root, "it's.bmp"), image);
+			string remote = site.Url.Replace("127.0.0.1", Site.Host);
 			string answer = site.Post(Site.Editor + "Upload.aspx?action=remote&type=remote&" + Site.Query + "standard",
-				Site.Form("ElnoLio_HtmlEditor_UploadText", "<p><img src=\"" + site.Url + "/remote.bmp\"></p>"));
-			Match local = Regex.Match(answer, "value=\"&lt;p&gt;&lt;img src=&quot;(/upload/-1/images/\\d+\\.bmp)&quot;&gt;&lt;/p&gt;\"");
+				Site.Form("ElnoLio_HtmlEditor_UploadText", "<p><img src=\"" + site.Url + "/it's.bmp\"> <img src=\"" + remote + "/missing.bmp\"> <img src=\"" + remote + "/it's.bmp\"></p>"));
+			Match local = Regex.Match(answer, "value=\"&lt;p&gt;&lt;img src=&quot;" + site.Url + "/it's.bmp&quot;&gt; &lt;img src=&quot;" + remote + "/missing.bmp&quot;&gt; &lt;img src=&quot;(/upload/-1/images/\\d+\\.bmp)&quot;&gt;&lt;/p&gt;\"");
 			Assert.True(local.Success, answer);
 			Assert.Equal(image, File.ReadAllBytes(site.Root + local.Groups[1].Value));
-			Assert.Contains("<script language=javascript>parent.setHTML(UploadText.value);", answer);
+			Assert.Contains("<script language=javascript>parent.setHTML(UploadText.value);try{parent.addUploadFile('|it\\u0027s.bmp', ", answer);
 			Assert.EndsWith("parent.remoteUploadOK();</script>", answer);
 		}
 
@@ -91,6 +94,24 @@ namespace Lanlato.Data.Library.HtmlEditor.Tests
 			Assert.DoesNotContain("Up One Level", parent);
 			site.Post(action, Site.Fields(parent, "ID_Action", "DeleteFile", "ID_DeleteFilePath", "/upload/-1/images/album/a.bmp"));
 			Assert.False(File.Exists(Path.Combine(album, "a.bmp")));
+		}
+
+		[Fact]
+		public void ImageBrowserKeepsToTheUploadFolderAndEncodesWhatIsPosted()
+		{
+			string album = Path.Combine(site.Root, "upload/-1/images/album2");
+			Directory.CreateDirectory(album);
+			File.WriteAllBytes(Path.Combine(album, "a.bmp"), Site.Bmp(2, 2));
+			File.WriteAllBytes(Path.Combine(site.Root, "upload/-1/keep.bmp"), Site.Bmp(2, 2));
+			string action = Site.Editor + "ImageAction.aspx?" + Site.Query + "standard";
+			string list = site.Get(action);
+			site.Post(action, Site.Fields(list, "ID_Action", "DeleteFile", "ID_DeleteFilePath", "/upload/-1/keep.bmp"));
+			Assert.True(File.Exists(Path.Combine(site.Root, "upload/-1/keep.bmp")));
+			Assert.DoesNotContain("parent.Images.Add", site.Post(action, Site.Fields(list, "ID_Action", "GetDirectoryChild", "ID_Directory", "/upload/-1/other/folder/")));
+			Assert.False(Directory.Exists(Path.Combine(site.Root, "upload/-1/other")));
+			string quoted = site.Post(action, Site.Fields(list, "ID_Action", "GetDirectoryChild", "ID_Directory", "/upload/-1/images/album2/", "ID_ContentPath", "/it's \"a\"/"));
+			Assert.Contains("null,'/it\\u0027s \\\"a\\\"/album2/a.bmp');", quoted);
+			Assert.Contains("name=\"ID_ContentPath\" value=\"/it&#39;s &quot;a&quot;/\"", quoted);
 		}
 
 		[Fact]

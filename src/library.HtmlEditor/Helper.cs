@@ -157,9 +157,9 @@ namespace Lanlato.Data.Library.HtmlEditor
 			if(path.Trim().Equals(string.Empty))
 				return string.Empty;
 			string host=Context.Request.Url.Host;
-			if(!Context.Request.Url.Port.Equals(80))
+			if(!Context.Request.Url.IsDefaultPort)
 				host=host+":"+Context.Request.Url.Port;
-			return "http://"+host+RelativePath2RootPath(path);
+			return Context.Request.Url.Scheme+"://"+host+RelativePath2RootPath(path);
 		}
 
 		/// <summary>
@@ -383,20 +383,12 @@ namespace Lanlato.Data.Library.HtmlEditor
 						html=html.Replace(m1.Groups[0].ToString(),m1.Groups[1].ToString()+"：");
 						m1=m1.NextMatch();
 					}
-					System.Text.RegularExpressions.Regex script2=new System.Text.RegularExpressions.Regex(@"on(mouse|exit|error|click|key)",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-					System.Text.RegularExpressions.Match m2=script2.Match(html);
-					while(m2.Success)
-					{
-						html=html.Replace(m2.Groups[0].ToString(),"<I>on"+m2.Groups[1].ToString()+"</I>");
-						m2=m2.NextMatch();
-					}
+					//事件属性：on 加任一属性名再加 =
+					System.Text.RegularExpressions.Regex script2=new System.Text.RegularExpressions.Regex(@"on(mouse|exit|error|click|key|(?<=\bon)\w+(?=\s*=))",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+					//每处只包一次
+					html=script2.Replace(html,"<I>on$1</I>");
 					System.Text.RegularExpressions.Regex script3=new System.Text.RegularExpressions.Regex("&#",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-					System.Text.RegularExpressions.Match m3=script3.Match(html);
-					while(m3.Success)
-					{
-						html=html.Replace(m3.Groups[0].ToString(),"<I>&#</I>");
-						m3=m3.NextMatch();
-					}
+					html=script3.Replace(html,"<I>&#</I>");
 					break;
 				case "TABLE":
 					html=System.Text.RegularExpressions.Regex.Replace(html,"</?table[^>]*>","");

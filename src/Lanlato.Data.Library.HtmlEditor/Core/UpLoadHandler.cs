@@ -74,9 +74,9 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			StringBuilder strBuilder					= Helper.GetResx("UpLoad.txt");
 			string sConfigFile							= context.Request.QueryString["configfile"];
 			//加上被Encode的Style Name
-			strBuilder.Replace("{configfile}",			sConfigFile);
-			strBuilder.Replace("{sType}",				sType);
-			strBuilder.Replace("{sStyleName}",			sStyleName);
+			strBuilder.Replace("{configfile}",			HttpUtility.HtmlEncode(sConfigFile));
+			strBuilder.Replace("{sType}",				HttpUtility.HtmlEncode(sType));
+			strBuilder.Replace("{sStyleName}",			HttpUtility.HtmlEncode(sStyleName));
 			strBuilder.Replace("{sAllowExt}",			sAllowExt);
 			if (sType.Equals("IMAGE")) 
 			{
@@ -108,7 +108,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 				"</body></html>"
 				);
 			this.OutScriptNoBack("parent.setHTML(UploadText.value);" +
-				"try{parent.addUploadFile('" + sOriginalFileName + "', '" + sSaveFileName + "', '" + sPathFileName +"');} catch(e){} parent.remoteUploadOK();"
+				"try{parent.addUploadFile('" + HttpUtility.JavaScriptStringEncode(sOriginalFileName) + "', '" + sSaveFileName + "', '" + sPathFileName +"');} catch(e){} parent.remoteUploadOK();"
 				);
 		}
 
@@ -165,9 +165,23 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 		/// <returns></returns>
 		bool SaveRemoteFile(string s_LocalFileName, string s_RemoteFileUrl) 
 		{
-			//下载远程文件
-			System.Net.WebClient myWebClient			= new System.Net.WebClient();
-			byte[] myData								= myWebClient.DownloadData(s_RemoteFileUrl);
+			//下载远程文件：内部地址（本机、局域网、链路本地）上的与取不到的文件不下载，保留原地址
+			byte[] myData;
+			try
+			{
+				foreach (IPAddress myAddress in Dns.GetHostAddresses(new Uri(s_RemoteFileUrl).Host))
+				{
+					byte[] b							= (myAddress.IsIPv4MappedToIPv6 ? myAddress.MapToIPv4() : myAddress).GetAddressBytes();
+					if (b.Length == 4 ? (b[0] == 0 || b[0] == 10 || b[0] == 127 || (b[0] == 169 && b[1] == 254) || (b[0] == 172 && (b[1] & 0xF0) == 16) || (b[0] == 192 && b[1] == 168))
+						: (IPAddress.IsLoopback(myAddress) || myAddress.Equals(IPAddress.IPv6Any) || myAddress.IsIPv6LinkLocal || myAddress.IsIPv6SiteLocal || (b[0] & 0xFE) == 0xFC)) return false;
+				}
+				using (System.Net.WebClient myWebClient	= new System.Net.WebClient())
+				{
+					myData								= myWebClient.DownloadData(s_RemoteFileUrl);
+				}
+			}
+			catch (WebException) { return false; }
+			catch (System.Net.Sockets.SocketException) { return false; }
 			if (myData.Length == 0) return false;
             if (myData.Length/1024 > int.Parse(nAllowSize)) return false;
 			//把文件保存到新的目录下
@@ -388,7 +402,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			{
 				OutScript("parent.UploadSaved('" + this.sPathFileName + "');" + 
 					"var obj=parent.dialogArguments.dialogArguments;if (!obj) obj=parent.dialogArguments;" + 
-					"try{obj.addUploadFile('" + this.sOriginalFileName + "', '" + this.sSaveFileName + "', '" + this.sPathFileName + "');} catch(e){}", context);
+					"try{obj.addUploadFile('" + HttpUtility.JavaScriptStringEncode(this.sOriginalFileName) + "', '" + this.sSaveFileName + "', '" + this.sPathFileName + "');} catch(e){}", context);
 			}
 		}
 

@@ -42,7 +42,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 		{
 			get
 			{
-				return true;
+				return false;
 			}
 		}
 
@@ -59,12 +59,12 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			else
 				sb.Replace("{nStateFlag}","");
 
-			sb.Replace("{sContentID}",sContentID);
+			sb.Replace("{sContentID}",HttpUtility.JavaScriptStringEncode(sContentID));
 			sb.Replace("{sStyleName}",sStyleName);
-			sb.Replace("{originalfilename}",originalfilename);
-			sb.Replace("{savepathfilename}",savepathfilename);
-			sb.Replace("{savefilename}",savefilename);
-			sb.Replace("{configfile}",Argument);
+			sb.Replace("{originalfilename}",HttpUtility.HtmlEncode(originalfilename));
+			sb.Replace("{savepathfilename}",HttpUtility.HtmlEncode(savepathfilename));
+			sb.Replace("{savefilename}",HttpUtility.HtmlEncode(savefilename));
+			sb.Replace("{configfile}",HttpUtility.HtmlEncode(Argument));
 			sb.Replace("{sVersion}",sVersion);
 			sb.Replace("{sReleaseDate}",sReleaseDate);
 			sb.Replace("{sLicense}",sLicense);

@@ -34,8 +34,8 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 
 			string sBaseUrl = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sUiName + "']").ParentNode.SelectSingleNode("S_BaseUrl").InnerText ;
 
-			a.Replace("{configfile}",configfile);
-			a.Replace("{sStyleName}",sUiName);
+			a.Replace("{configfile}",HttpUtility.HtmlEncode(configfile));
+			a.Replace("{sStyleName}",HttpUtility.HtmlEncode(sUiName));
 
 			string uploadimgpath = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sUiName + "']").ParentNode.SelectSingleNode("S_UpLoadImagesPath").InnerText ;
 			uploadimgpath = uploadimgpath.ToLower().Replace("upload","upload/" + Lanlato.Data.Library.HtmlEditor.Core.Public.PortalID);

@@ -33,7 +33,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			if ( context.Request.Form["ID_DeleteFilePath"] != null) 
 			{
 				FileInfo fi = new FileInfo(context.Server.MapPath(context.Request.Form["ID_DeleteFilePath"]));
-				if ( fi.Exists )
+				if ( fi.Exists && fi.FullName.StartsWith(GetUploadDirectory()) )
 					fi.Delete();
 			}
 		}
@@ -58,11 +58,11 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 
 			sb.Append("<HTML><HEAD><TITLE>图片操作</TITLE></head><body><form id=\"myform\" name=\"myform\" method=\"post\">");
 			sb.Append(Init_ImageList(currPath, filePath, imgExtList, deletePath));
-			sb.Append("<input type=\"hidden\" id=\"ID_Directory\" name=\"ID_Directory\" value=\"" + filePath + "\" />");
-			sb.Append("<input type=\"hidden\" id=\"ID_CurrDirectory\" name=\"ID_CurrDirectory\" value=\"" + currPath + "\" />");
+			sb.Append("<input type=\"hidden\" id=\"ID_Directory\" name=\"ID_Directory\" value=\"" + HttpUtility.HtmlEncode(filePath) + "\" />");
+			sb.Append("<input type=\"hidden\" id=\"ID_CurrDirectory\" name=\"ID_CurrDirectory\" value=\"" + HttpUtility.HtmlEncode(currPath) + "\" />");
 			sb.Append("<input type=\"hidden\" id=\"ID_Action\" name=\"ID_Action\" value=\"\" />");
-			sb.Append("<input type=\"hidden\" id=\"ID_ImgExtList\" name=\"ID_ImgExtList\" value=\"" + imgExtList + "\" />");
-			sb.Append("<input type=\"hidden\" id=\"ID_ContentPath\" name=\"ID_ContentPath\" value=\"" + trulyPath + "\" />");
+			sb.Append("<input type=\"hidden\" id=\"ID_ImgExtList\" name=\"ID_ImgExtList\" value=\"" + HttpUtility.HtmlEncode(imgExtList) + "\" />");
+			sb.Append("<input type=\"hidden\" id=\"ID_ContentPath\" name=\"ID_ContentPath\" value=\"" + HttpUtility.HtmlEncode(trulyPath) + "\" />");
 			sb.Append("<input type=\"hidden\" id=\"ID_DeleteFilePath\" name=\"ID_DeleteFilePath\" value=\"\" />");
 			sb.Append("</form></body></html>");
 			context.Response.Write(sb.ToString());
@@ -88,11 +88,11 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 
 			sb.Append("<HTML><HEAD><TITLE>图片操作</TITLE></head><body><form id=\"myform\" name=\"myform\" method=\"post\">");
 			sb.Append(Init_ImageList(currPath, filePath, imgExtList, deletePath));
-			sb.Append("<input type=\"hidden\" id=\"ID_Directory\" name=\"ID_Directory\" value=\"" + filePath + "\" />");
-			sb.Append("<input type=\"hidden\" id=\"ID_CurrDirectory\" name=\"ID_CurrDirectory\" value=\"" + currPath + "\" />");
+			sb.Append("<input type=\"hidden\" id=\"ID_Directory\" name=\"ID_Directory\" value=\"" + HttpUtility.HtmlEncode(filePath) + "\" />");
+			sb.Append("<input type=\"hidden\" id=\"ID_CurrDirectory\" name=\"ID_CurrDirectory\" value=\"" + HttpUtility.HtmlEncode(currPath) + "\" />");
 			sb.Append("<input type=\"hidden\" id=\"ID_Action\" name=\"ID_Action\" value=\"\" />");
-			sb.Append("<input type=\"hidden\" id=\"ID_ImgExtList\" name=\"ID_ImgExtList\" value=\"" + imgExtList + "\" />");
-			sb.Append("<input type=\"hidden\" id=\"ID_ContentPath\" name=\"ID_ContentPath\" value=\"" + trulyPath + "\" />");
+			sb.Append("<input type=\"hidden\" id=\"ID_ImgExtList\" name=\"ID_ImgExtList\" value=\"" + HttpUtility.HtmlEncode(imgExtList) + "\" />");
+			sb.Append("<input type=\"hidden\" id=\"ID_ContentPath\" name=\"ID_ContentPath\" value=\"" + HttpUtility.HtmlEncode(trulyPath) + "\" />");
 			sb.Append("<input type=\"hidden\" id=\"ID_DeleteFilePath\" name=\"ID_DeleteFilePath\" value=\"\" />");
 			sb.Append("</form></body></html>");
 			context.Response.Write(sb.ToString());
@@ -136,8 +136,11 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			HttpContext context = Helper.Context;
 
 			string currentDirectory = context.Server.MapPath(filePath);
+			//只浏览上传目录之内的目录
+			if ( !(Path.GetFullPath(currentDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(GetUploadDirectory()) )
+				return "<script></script>";
 
-			string currHtmlPath = Helper.RelativePath2RootPath(filePath);
+			string currHtmlPath = HttpUtility.JavaScriptStringEncode(Helper.RelativePath2RootPath(filePath));
 			
 			StringBuilder imgList = new StringBuilder();
 			imgList.Append("<script>");
@@ -182,12 +185,21 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 				string sLength = Helper.GetFormatFileLengthString(fi.Length);
 				if ( !trulyPath.EndsWith("/") )
 					trulyPath = trulyPath + "/";
-				imgList.Append("parent.Images.Add('" + ( currHtmlPath.EndsWith("/") ? currHtmlPath : currHtmlPath + "/" ) + name + "', '" + name + "', '" + sLength + "', null,'" + trulyPath + name + "');");
+				imgList.Append("parent.Images.Add('" + ( currHtmlPath.EndsWith("/") ? currHtmlPath : currHtmlPath + "/" ) + name + "', '" + name + "', '" + sLength + "', null,'" + HttpUtility.JavaScriptStringEncode(trulyPath + name) + "');");
 			}
 
 			imgList.Append(@"</script>");
 
 			return imgList.ToString();
+		}
+
+		//当前样式的上传目录的完整物理路径
+		private static string GetUploadDirectory()
+		{
+			HttpContext context = Helper.Context;
+			string filePath = Helper.GetStyleNode(context.Request.QueryString["style"]).SelectSingleNode("S_UploadDir").InnerText;
+			filePath = filePath.ToLower().Replace("upload","upload/" + Lanlato.Data.Library.HtmlEditor.Core.Public.PortalID);
+			return Path.GetFullPath(context.Server.MapPath(filePath)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 		}
 
 		private static bool CheckValidExt(string sExt, string fileExtList)

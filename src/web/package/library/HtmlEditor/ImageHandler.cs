@@ -32,7 +32,10 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 					imageUsed.Save(context.Response.OutputStream,ImageFormat.Jpeg);
 					break;
 				case "PNG":
-					imageUsed.Save(context.Response.OutputStream,ImageFormat.Png);
+					//PNG 编码器需要可定位的流
+					System.IO.MemoryStream pngStream = new System.IO.MemoryStream();
+					imageUsed.Save(pngStream,ImageFormat.Png);
+					pngStream.WriteTo(context.Response.OutputStream);
 					break;
 				case "ICON":
 					imageUsed.Save(context.Response.OutputStream,ImageFormat.Icon);
