@@ -345,10 +345,10 @@ namespace Lanlato.Data.Library.HtmlEditor
 				if(isNumber(g.ToString()[i]))
 					code+=g.ToString()[i];
 			}
-			int rusult=int.Parse(code.Replace("-","").Substring(0,Length));
-			if(!rusult.ToString().Length.Equals(Length))
-				rusult=GetRandomNext(Length);
-			return rusult;
+			int result=int.Parse(code.Replace("-","").Substring(0,Length));
+			if(!result.ToString().Length.Equals(Length))
+				result=GetRandomNext(Length);
+			return result;
 		}
 		/// <summary>
 		/// 验证对象是否是数字

@@ -12,7 +12,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 	{
 		public void ProcessRequest(HttpContext context)
 		{
-			Argument = context.Request.QueryString["configfile"];
+			sConfigFile = context.Request.QueryString["configfile"];
 			string strFilePath = context.Request.FilePath;
 			strFilePath = strFilePath.Substring(strFilePath.LastIndexOf("/") + 1).ToUpper() ;
 			
@@ -64,7 +64,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			sb.Replace("{originalfilename}",HttpUtility.HtmlEncode(originalfilename));
 			sb.Replace("{savepathfilename}",HttpUtility.HtmlEncode(savepathfilename));
 			sb.Replace("{savefilename}",HttpUtility.HtmlEncode(savefilename));
-			sb.Replace("{configfile}",HttpUtility.HtmlEncode(Argument));
+			sb.Replace("{configfile}",HttpUtility.HtmlEncode(sConfigFile));
 			sb.Replace("{sVersion}",sVersion);
 			sb.Replace("{sReleaseDate}",sReleaseDate);
 			sb.Replace("{sLicense}",sLicense);
@@ -135,7 +135,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			HttpContext context = Helper.Context;
 			aButton = new Hashtable();
 			
-			Hashtable ht = (Hashtable)context.Application[Argument];
+			Hashtable ht = (Hashtable)context.Application[sConfigFile];
 			XmlDocument xd = ( XmlDocument)ht["Button"];
 			
 			XmlNodeList nl = xd.SelectNodes("/Root/Button");
@@ -217,7 +217,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 		string originalfilename;
 		string savepathfilename;
 		string savefilename;
-		string Argument;
+		string sConfigFile;
 		Hashtable aButton;
 #endregion
 	}

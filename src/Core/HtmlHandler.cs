@@ -15,7 +15,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 		{
 		
 			string configfile = Helper.Context.Server.UrlDecode(context.Request.QueryString["configfile"]);
-			string sUiName = context.Request.QueryString["style"];
+			string sStyleName = context.Request.QueryString["style"];
 		
 			string htmpagefilename = null;
 			if(context.Request["filename"] == null)
@@ -25,57 +25,57 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			if (htmpagefilename.IndexOf("?") != -1)
 			{
 				htmpagefilename = htmpagefilename.Replace("?","&");
-				context.Response.Redirect("HtmlHandler.aspx?filename=" + htmpagefilename + "&configfile=" + configfile +"&style=" + sUiName,true);
+				context.Response.Redirect("HtmlHandler.aspx?filename=" + htmpagefilename + "&configfile=" + configfile +"&style=" + sStyleName,true);
 				return;
 			}
-			StringBuilder a = Helper.GetResx(htmpagefilename.ToLower()) ;
+			StringBuilder strBuilder = Helper.GetResx(htmpagefilename.ToLower()) ;
 			Hashtable ht = (Hashtable)context.Application[configfile];
 			XmlDocument xdStyle = (XmlDocument)ht["Style"];
 
-			string sBaseUrl = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sUiName + "']").ParentNode.SelectSingleNode("S_BaseUrl").InnerText ;
+			string sBaseUrl = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sStyleName + "']").ParentNode.SelectSingleNode("S_BaseUrl").InnerText ;
 
-			a.Replace("{configfile}",HttpUtility.HtmlEncode(configfile));
-			a.Replace("{sStyleName}",HttpUtility.HtmlEncode(sUiName));
+			strBuilder.Replace("{configfile}",HttpUtility.HtmlEncode(configfile));
+			strBuilder.Replace("{sStyleName}",HttpUtility.HtmlEncode(sStyleName));
 
-			string uploadimgpath = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sUiName + "']").ParentNode.SelectSingleNode("S_UpLoadImagesPath").InnerText ;
+			string uploadimgpath = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sStyleName + "']").ParentNode.SelectSingleNode("S_UpLoadImagesPath").InnerText ;
 			uploadimgpath = uploadimgpath.ToLower().Replace("upload","upload/" + Lanlato.Data.Library.HtmlEditor.Core.Public.PortalID);
 			if (sBaseUrl=="1")
 				uploadimgpath = Helper.RelativePath2RootPath(uploadimgpath);
 			else if (sBaseUrl=="2")
 				uploadimgpath = Helper.RootPath2DomainPath(uploadimgpath);
-			a.Replace("{sUpLoadImgPath}",uploadimgpath);
+			strBuilder.Replace("{sUpLoadImgPath}",uploadimgpath);
 
-			string emotimgpath = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sUiName + "']").ParentNode.SelectSingleNode("S_EmotImagesPath").InnerText ;
+			string emotimgpath = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sStyleName + "']").ParentNode.SelectSingleNode("S_EmotImagesPath").InnerText ;
 			emotimgpath = emotimgpath.ToLower().Replace("upload","upload/" + Lanlato.Data.Library.HtmlEditor.Core.Public.PortalID);
 			if (sBaseUrl=="1")
 				emotimgpath = Helper.RelativePath2RootPath(emotimgpath);
 			else if (sBaseUrl=="2")
 				emotimgpath = Helper.RootPath2DomainPath(emotimgpath);
-			a.Replace("{sEmotImgPath}",emotimgpath);
+			strBuilder.Replace("{sEmotImgPath}",emotimgpath);
 
-			string bgimagepath = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sUiName + "']").ParentNode.SelectSingleNode("S_BackgroundImagesPath").InnerText ;
+			string bgimagepath = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sStyleName + "']").ParentNode.SelectSingleNode("S_BackgroundImagesPath").InnerText ;
 			if (sBaseUrl=="1")
 				bgimagepath = Helper.RelativePath2RootPath(bgimagepath);
 			else if (sBaseUrl=="2")
 				bgimagepath = Helper.RootPath2DomainPath(bgimagepath);
-			a.Replace("{sBgImgPath}",bgimagepath);
+			strBuilder.Replace("{sBgImgPath}",bgimagepath);
 
-			string buttonimgpath = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sUiName + "']").ParentNode.SelectSingleNode("S_ButtonImagesPath").InnerText ;
+			string buttonimgpath = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sStyleName + "']").ParentNode.SelectSingleNode("S_ButtonImagesPath").InnerText ;
 			if (sBaseUrl=="1")
 				buttonimgpath = Helper.RelativePath2RootPath(buttonimgpath);
 			else if (sBaseUrl=="2")
 				buttonimgpath = Helper.RootPath2DomainPath(buttonimgpath);
-			string imgExtList = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sUiName + "']").ParentNode.SelectSingleNode("S_ImageExt").InnerText ;
-			string directoryLabel = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sUiName + "']").ParentNode.SelectSingleNode("S_UploadDir").InnerText ;
+			string imgExtList = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sStyleName + "']").ParentNode.SelectSingleNode("S_ImageExt").InnerText ;
+			string directoryLabel = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sStyleName + "']").ParentNode.SelectSingleNode("S_UploadDir").InnerText ;
 			directoryLabel = directoryLabel.ToLower().Replace("upload","upload/" + Lanlato.Data.Library.HtmlEditor.Core.Public.PortalID);
-			a.Replace("{DirectoryLabel}",Helper.RelativePath2RootPath(directoryLabel));
-			a.Replace("{MaxImageSize}",xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sUiName + "']").ParentNode.SelectSingleNode("S_ImageSize").InnerText );
+			strBuilder.Replace("{DirectoryLabel}",Helper.RelativePath2RootPath(directoryLabel));
+			strBuilder.Replace("{MaxImageSize}",xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sStyleName + "']").ParentNode.SelectSingleNode("S_ImageSize").InnerText );
 			
 			context.Response.Clear();
 			context.Response.Expires = 0;
 			context.Response.Cache.SetCacheability(HttpCacheability.NoCache);
 			context.Response.ContentEncoding = context.Request.ContentEncoding;
-			context.Response.Write(a.ToString());
+			context.Response.Write(strBuilder.ToString());
 		}
 
 		private static string GetImageList(string filePath, string imgExtList)

@@ -101,13 +101,13 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 		private static void Init_BasicInfo()
 		{
 			HttpContext context = Helper.Context;
-			string sUiName = context.Request.QueryString["style"] ;
+			string sStyleName = context.Request.QueryString["style"] ;
 			string configfile = Helper.Context.Server.UrlDecode(context.Request.QueryString["configfile"]);
 
 			Hashtable ht = (Hashtable)context.Application[configfile];
 			XmlDocument xdStyle = (XmlDocument)ht["Style"];
 
-			XmlNode n = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sUiName + "']").ParentNode;
+			XmlNode n = xdStyle.SelectSingleNode("/Root/Style/S_Name[text()='" + sStyleName + "']").ParentNode;
 			string imgExtList = n.SelectSingleNode("S_ImageExt").InnerText;
 			string filePath = n.SelectSingleNode("S_UploadDir").InnerText;
 			filePath = filePath.ToLower().Replace("upload","upload/" + Lanlato.Data.Library.HtmlEditor.Core.Public.PortalID);

@@ -120,7 +120,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 		/// <returns></returns>
 		private string ReplaceRemoteUrl(string sHTML, string sExt) 
 		{
-			string strResut							= sHTML;
+			string strResult							= sHTML;
 			string sPatternUrl		 				= @"((http|https|ftp|rtsp|mms):(\/\/|\\\\){1}(([A-Za-z0-9_-])+[.]){1,}(net|com|cn|org|cc|tv|[0-9]{1,3})(\S*\/)((\S)+[.]{1}(gif|jpg|jpeg|bmp|png)))";
 			MatchCollection myMatchColl				= Regex.Matches(sHTML, sPatternUrl, RegexOptions.IgnoreCase);
 			string[] myStrings						= new string[myMatchColl.Count];
@@ -147,14 +147,14 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 					this.sOriginalFileName				= this.sOriginalFileName + myString.Substring(myString.LastIndexOf("/") + 1) + "|";
 					this.sSaveFileName					= this.sSaveFileName + sNewFileName + "|";
 					this.sPathFileName					= this.sPathFileName + this.sContentPath + this.Path + sNewFileName + "|";
-					strResut							= strResut.Replace(myString, this.sContentPath + this.Path + sNewFileName);
+					strResult							= strResult.Replace(myString, this.sContentPath + this.Path + sNewFileName);
 				}
 
 			}
 			this.sOriginalFileName						= this.sOriginalFileName.Substring(0, this.sOriginalFileName.Length - 1);
 			this.sSaveFileName							= this.sSaveFileName.Substring(0, this.sSaveFileName.Length - 1);
 			this.sPathFileName							= this.sPathFileName.Substring(0, this.sPathFileName.Length - 1);
-			return strResut;
+			return strResult;
 		}
 
 		/// <summary>
