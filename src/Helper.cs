@@ -47,8 +47,7 @@ namespace Lanlato.Data.Library.HtmlEditor
 				return null;
 			else
 			{
-				XmlNodeList nodes=xDoc.SelectNodes("/Root/ToolBar/S_Name[text()='"+s_name.ToString()+"']");
-				return nodes;
+				return xDoc.SelectNodes("/Root/ToolBar/S_Name[text()='"+s_name+"']");
 			}
 		}
 
@@ -67,11 +66,10 @@ namespace Lanlato.Data.Library.HtmlEditor
 		/// </summary>
 		public static string GetFormatFileLengthString(double size)
 		{
-			string newsize=string.Empty;
 			if(size>=1024*1024)
-				return Math.Round(Convert.ToDouble(size)/(1024*1024),2)+" M";
+				return Math.Round(size/(1024*1024),2)+" M";
 			else if(size>=1024)
-				return Math.Round(Convert.ToDouble(size)/(1024),2)+" KB";
+				return Math.Round(size/(1024),2)+" KB";
 			else
 				return size+" Bytes";
 		}
@@ -85,8 +83,7 @@ namespace Lanlato.Data.Library.HtmlEditor
 			byte[] fileContent=Core.Resx.LoadFile(filename);
 			if(fileContent==null||fileContent.Length.Equals(0))
 				throw new ArgumentNullException("filename","isn`t find "+filename);
-			System.Drawing.Image img=System.Drawing.Image.FromStream(new System.IO.MemoryStream(fileContent));
-			return img;
+			return System.Drawing.Image.FromStream(new System.IO.MemoryStream(fileContent));
 		}
 		/// <summary>
 		/// 获取当前的 HttpContext    
@@ -98,14 +95,7 @@ namespace Lanlato.Data.Library.HtmlEditor
 				System.Web.HttpContext current=System.Web.HttpContext.Current;
 				if(current==null)
 					throw new Exception("HttpContext not found");
-				try
-				{
-					return current;
-				}
-				catch(Exception ex)
-				{
-					throw new Exception(ex.Message);
-				}
+				return current;
 			}
 		}
 		/// <summary>
@@ -146,7 +136,6 @@ namespace Lanlato.Data.Library.HtmlEditor
 			{
 				p=p.Replace(@"\","/");
 			}
-			p=p.EndsWith("/")?p:p;
 			return p.Replace(maprootpath,apppath);
 		}
 		/// <summary>

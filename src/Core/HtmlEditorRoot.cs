@@ -68,7 +68,6 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			sb.Replace("{sVersion}",sVersion);
 			sb.Replace("{sReleaseDate}",sReleaseDate);
 			sb.Replace("{sLicense}",sLicense);
-			sb.Replace("{sStyleName}",sStyleName);
 			sb.Replace("{sStyleCSS}",sStyleCSS);
 			sb.Replace("{sStyleDir}",sStyleDir);
 			sb.Replace("{sStyleUploadDir}",sStyleUploadDir);

@@ -49,8 +49,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			string currPath = context.Request.Form["ID_CurrDirectory"];
 			string trulyPath = context.Request.Form["ID_ContentPath"];
 
-			string deletePath = string.Empty;
-			deletePath = filePath.Substring(filePath.IndexOf(Helper.RelativePath2RootPath(currPath)) + Helper.RelativePath2RootPath(currPath).Length);
+			string deletePath = filePath.Substring(filePath.IndexOf(Helper.RelativePath2RootPath(currPath)) + Helper.RelativePath2RootPath(currPath).Length);
 			if ( trulyPath.EndsWith("/") )
 				deletePath = trulyPath + deletePath;
 			else
@@ -79,8 +78,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			string currPath = context.Request.Form["ID_CurrDirectory"];
 			string trulyPath = context.Request.Form["ID_ContentPath"];
 
-			string deletePath = string.Empty;
-			deletePath = filePath.Substring(filePath.IndexOf(Helper.RelativePath2RootPath(currPath)) + Helper.RelativePath2RootPath(currPath).Length);
+			string deletePath = filePath.Substring(filePath.IndexOf(Helper.RelativePath2RootPath(currPath)) + Helper.RelativePath2RootPath(currPath).Length);
 			if ( trulyPath.EndsWith("/") )
 				deletePath = trulyPath + deletePath;
 			else
@@ -151,8 +149,6 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 
 			if ( !(context.Server.MapPath(currPath).Equals(context.Server.MapPath(filePath))) )
 			{
-				DirectoryInfo di = new DirectoryInfo(context.Server.MapPath(filePath));
-				string name = di.Name;
 				string sParentPath = currHtmlPath.EndsWith("/")?currHtmlPath.Substring(0,currHtmlPath.Length - 1):currHtmlPath;
 				sParentPath = sParentPath.Substring( 0, sParentPath.LastIndexOf("/") + 1 );
 				imgList.Append("parent.Images.Add('" + sParentPath + "', 'Up One Level', 'directorySize', 'GetDirectoryParent');");

@@ -58,10 +58,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			key = key.ToLower();
 			if (_files.Contains(key)) return (byte[])_files[key];
 
-			byte[] b = null;
-
-			if (b == null)
-				b = LoadAssemblyFiles(filename);
+			byte[] b = LoadAssemblyFiles(filename);
 
 			_files[key]=b;
 			return b;

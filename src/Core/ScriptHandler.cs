@@ -16,8 +16,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 
             string sStyleName = Helper.Context.Server.UrlDecode(context.Request.QueryString["style"]);
 
-			string sScript = null;
-			sScript = context.Request["filename"];
+			string sScript = context.Request["filename"];
 			if (sScript == null) throw new ArgumentNullException("filename");
 
 			StringBuilder strBuilder					=	Helper.GetResx(sScript.ToLower());
