@@ -171,6 +171,7 @@ namespace Lanlato.Data.Library.HtmlEditor
 		{
 			if(resinited.Equals(false))
 			{
+				lock(typeof(Helper))
 				if(resinited.Equals(false))
 				{
 					string path=Context.Server.MapPath(ResolvePath("/"));
@@ -233,6 +234,7 @@ namespace Lanlato.Data.Library.HtmlEditor
 			string cnpath=Path.Combine(directory,filename);
 
 			//保存配置文件
+			lock(typeof(Helper))
 			if(!File.Exists(cnpath))
 			{
 				if(!Directory.Exists(directory))
@@ -311,7 +313,8 @@ namespace Lanlato.Data.Library.HtmlEditor
 		public static int GetStringLength(string str)
 		{
 			int l=0;
-			byte[] b=System.Text.Encoding.ASCII.GetBytes(str);
+			//不能编码的字符编为问号，原有的问号先换为空格，只按单字节计
+			byte[] b=System.Text.Encoding.ASCII.GetBytes(str.Replace('?',' '));
 			for(int i=0;i<b.Length;i++)
 			{
 				if(b[i].Equals(63))
@@ -440,6 +443,7 @@ namespace Lanlato.Data.Library.HtmlEditor
 		{
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		internal static void EnsureResources(string resxName)
 		{
 			if(_resources==null)

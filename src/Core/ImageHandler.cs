@@ -19,6 +19,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 			imageformat   = imagefilename.Substring(imagefilename.LastIndexOf(".") + 1).ToUpper();
 			Image imageUsed =  Helper.GetImage( imagefilename.StartsWith("/") ? imagefilename : "/" + imagefilename);
 
+			using (imageUsed)
 			switch (imageformat)
 			{
 				case "GIF":
@@ -41,7 +42,6 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 					imageUsed.Save(context.Response.OutputStream,ImageFormat.Icon);
 					break;
 			}
-			imageUsed.Dispose();
 			context.Response.End();
 		}
 	}

@@ -60,7 +60,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 
 			byte[] b = LoadAssemblyFiles(filename);
 
-			_files[key]=b;
+			lock(_files.SyncRoot) _files[key]=b;
 			return b;
 		}
 	}

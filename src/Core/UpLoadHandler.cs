@@ -121,7 +121,7 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 		private string ReplaceRemoteUrl(string sHTML, string sExt) 
 		{
 			string strResult							= sHTML;
-			string sPatternUrl		 				= @"((http|https|ftp|rtsp|mms):(\/\/|\\\\){1}(([A-Za-z0-9_-])+[.]){1,}(net|com|cn|org|cc|tv|[0-9]{1,3})(\S*\/)((\S)+[.]{1}(gif|jpg|jpeg|bmp|png)))";
+			string sPatternUrl		 				= @"((http|https|ftp|rtsp|mms):(\/\/|\\\\){1}(([A-Za-z0-9_-])+[.]){1,}(net|com|cn|org|cc|tv|[0-9]{1,3})(\S*\/)((\S)+[.]{1}(" + sExt + @")))";
 			MatchCollection myMatchColl				= Regex.Matches(sHTML, sPatternUrl, RegexOptions.IgnoreCase);
 			string[] myStrings						= new string[myMatchColl.Count];
 			for (int i = 0; i < myMatchColl.Count; i++) 
@@ -299,7 +299,9 @@ namespace Lanlato.Data.Library.HtmlEditor.Core
 				}
 				catch(Exception ee)
 				{
-					this.OutPutError(ee.ToString(),Helper.Context);
+					zipstream.Close();
+					File.Delete(zipPathName);
+					this.OutPutError(HttpUtility.JavaScriptStringEncode(ee.Message),Helper.Context);
 					return false;
 				}
 				zipstream.Finish();
